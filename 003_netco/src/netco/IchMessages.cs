@@ -1,0 +1,283 @@
+using System;
+using Norvinia.Protocol;
+
+namespace netco
+{
+    // ========================= 
+    public class IchMsgBaseContent
+    {
+	    /// <summary>
+	    /// Constant key names that match the strings read and written by the frames below.
+	    /// </summary>
+	    public const string ctrnid = "trnid";
+        public const string cverb = "verb";
+        public const string cverbattr = "verbattr";
+        public const string cstatus = "status";
+        public const string cerror = "error";
+        public const string cmessage = "message";
+    	
+        public DateTime c_ts;
+
+        public string trnid;
+        public string verb;
+        public string verbattr;
+        public string status;
+        public string error;
+        public string message;
+	
+        public IchMsgBaseContent()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Sign-in fields; groupinfo and userinfo hold raw JSON text, not plain strings.
+    /// </summary>
+    public class IchMsgAuthContent : IchMsgBaseContent
+	{
+		public const string coriginip = "originip";
+		public const string cservicename = "servicename";
+		public const string cusername = "username";
+		public const string cpassword = "password";
+		public const string cnewpassword = "newpassword";
+		public const string cauthstatus = "authstatus";
+		public const string csecuresessionid = "securesessionid";
+		public const string cgroupinfo = "groupinfo";
+		public const string cuserinfo = "userinfo";	
+
+		public string origin_ip;
+		public string servicename;
+		public string username;
+		public string password;
+		public string newpassword;
+		public string authstatus;
+		public string securesessionid;
+		public string groupinfo_json;
+		public string userinfo_json;
+
+		public IchMsgAuthContent()
+		{
+		}
+	}
+
+    // ============================= BASE frame
+    public class CybeBexBaseFrame
+    {
+        public LightJsmn jsonp;
+
+        /// <summary>
+        /// Holds the content for the base frame; subclasses override GetContent and keep their own
+        /// typed field.
+        /// </summary>
+        private IchMsgBaseContent _content;
+
+        public CybeBexBaseFrame()
+        {
+            jsonp = new LightJsmn();
+        }
+        
+        public void SetContent(IchMsgBaseContent content)
+        {
+            _content = content;
+        }
+
+        public virtual IchMsgBaseContent GetContent()
+        {
+            return _content;
+        }
+               
+        /// <summary>
+        /// Creates content on first use so a frame built without SetContent can still be filled.
+        /// </summary>
+        protected virtual void ExtractContent()
+        {
+            IchMsgBaseContent frmContent = this.GetContent();
+            if (frmContent == null)
+            {
+                frmContent = new IchMsgBaseContent();
+                SetContent(frmContent);
+            }
+
+            frmContent.verb = jsonp.TryGetStringValue("verb");
+            frmContent.verbattr = jsonp.TryGetStringValue("verbattr");
+            frmContent.error = jsonp.TryGetStringValue("error");
+            frmContent.trnid = jsonp.TryGetStringValue("trnid");
+            frmContent.message = jsonp.TryGetStringValue("message");
+            frmContent.status = jsonp.TryGetStringValue("status");
+        }
+
+        /// <summary>
+        /// Unlike the data store frames, this Parse also extracts content on success.
+        /// </summary>
+        protected bool Parse(string jsonMsg)
+        {
+            LightJsmn.jsmnerr_t status = jsonp.Parse(jsonMsg);
+            if (status != LightJsmn.jsmnerr_t.JSMN_SUCCESS)
+                return false;
+
+            ExtractContent();
+            return true;
+        }
+
+        public virtual bool FromJSONMessage(string jsonMsg)
+        {
+            return Parse(jsonMsg);
+        }
+
+        /// <summary>
+        /// Uses the caller's parsed object and fills content from it.
+        /// </summary>
+        public virtual void FromParsedJSON(LightJsmn parsedJson)
+        {
+            this.jsonp = parsedJson;
+            ExtractContent();
+        }
+
+        /// <summary>
+        /// trnid is written first with no leading comma; each later field is added with a comma
+        /// before it.
+        /// </summary>
+        public virtual string ToStringJSONOnlyHeaders(string s)
+        {
+            string str = "";
+
+            LightJsmn.AddTextField(false, ref str, "trnid", this.GetContent().trnid, s);
+            LightJsmn.AddTextField(true, ref str, "verb", this.GetContent().verb, s);
+            LightJsmn.AddTextField(true, ref str, "verbattr", this.GetContent().verbattr, s);
+            LightJsmn.AddTextField(true, ref str, "status", this.GetContent().status, s);
+            LightJsmn.AddTextField(true, ref str, "error", this.GetContent().error, s);
+            LightJsmn.AddTextField(true, ref str, "message", this.GetContent().message, s);
+            return str;
+        }
+
+        public virtual string ToStringJSONOnlyData(string s)
+        {
+            string str = "";          
+            return str;
+        }
+
+        public string ToStringJSON()
+        {
+            string str = "{ ";
+            str += ToStringJSONOnlyHeaders(null);
+            str += ToStringJSONOnlyData(null);
+            str += "}";
+            return str;
+        }
+
+        /// <summary>
+        /// sformat is passed to every field writer for output formatting.
+        /// </summary>
+        public string ToStringJSON(string sformat)
+        {
+            string str = "{ ";
+            str += ToStringJSONOnlyHeaders(sformat);
+            str += ToStringJSONOnlyData(sformat);
+            str += "}";
+            return str;
+        }
+    
+    }
+
+    // ============================= AUTH
+    public class CybeBexAuthFrame : CybeBexBaseFrame
+    {
+        public IchMsgAuthContent Content = new IchMsgAuthContent();
+
+        public CybeBexAuthFrame()
+        {
+        }
+
+        public CybeBexAuthFrame(string fromJsonMessage)
+        {
+            FromJSONMessage(fromJsonMessage);
+        }
+
+        /// <summary>
+        /// Returns the typed Content field, so the base _content is ignored unless SetContent keeps
+        /// both the same.
+        /// </summary>
+        public override IchMsgBaseContent GetContent()
+        {
+            return this.Content;
+        }
+
+        /// <summary>
+        /// Sets both fields so the base and derived views point to the same content.
+        /// </summary>
+        public void SetContent(IchMsgAuthContent newContent)
+        {
+            Content = newContent;
+            base.SetContent(Content);
+        }
+
+
+        protected override void ExtractContent()
+        {
+            // GetContent returns the public Content field, so this is null only if Content was set
+            // to null.
+            IchMsgAuthContent frmContent = (IchMsgAuthContent)this.GetContent();
+            if (frmContent == null)
+            {
+                frmContent = new IchMsgAuthContent();
+                SetContent(frmContent);
+            }
+
+            // Header fields are filled first, then the sign-in fields on the same object.
+            base.ExtractContent();
+            
+            frmContent.origin_ip = jsonp.TryGetStringValue("originip");
+            frmContent.servicename = jsonp.TryGetStringValue("servicename");
+            frmContent.username = jsonp.TryGetStringValue("username");
+            frmContent.password = jsonp.TryGetStringValue("password");
+            frmContent.newpassword = jsonp.TryGetStringValue("newpassword");
+            frmContent.authstatus = jsonp.TryGetStringValue("authstatus");
+            frmContent.securesessionid = jsonp.TryGetStringValue("securesessionid");
+            frmContent.groupinfo_json = jsonp.TryGetStringValue("groupinfo");
+            frmContent.userinfo_json = jsonp.TryGetStringValue("userinfo");
+        }
+
+        /// <summary>
+        /// Parse already calls the overridden ExtractContent, so on success the content is
+        /// extracted twice with the same result.
+        /// </summary>
+        public override bool FromJSONMessage(string jsonMsg)
+        {
+            bool parsed = Parse(jsonMsg);
+            if (!parsed)
+                return false;
+            ExtractContent();
+            return true;
+        }
+
+        public override string ToStringJSONOnlyHeaders(string s)
+        {
+            // Adds ", " before the sign-in fields, which is why the first call below passes false.
+            string str = base.ToStringJSONOnlyHeaders(s) + ", ";
+
+            LightJsmn.AddTextField(false, ref str, "originip", this.Content.origin_ip, s);
+            LightJsmn.AddTextField(true, ref str, "servicename", this.Content.servicename, s);
+            LightJsmn.AddTextField(true, ref str, "username", this.Content.username, s);
+            LightJsmn.AddTextField(true, ref str, "password", this.Content.password, s);
+            LightJsmn.AddTextField(true, ref str, "newpassword", this.Content.newpassword, s);
+            LightJsmn.AddTextField(true, ref str, "authstatus", this.Content.authstatus, s);
+            LightJsmn.AddTextField(true, ref str, "securesessionid", this.Content.securesessionid, s);
+
+            // The stored JSON is added as raw text, not quoted, so it must already be valid JSON;
+            // an empty or null value leaves the key out.
+            if (!string.IsNullOrEmpty(this.Content.userinfo_json))
+                str += ", \"userinfo\" : " + this.Content.userinfo_json;
+            
+            if (!string.IsNullOrEmpty(this.Content.groupinfo_json))
+                str += ", \"groupinfo\" : " + this.Content.groupinfo_json;
+            return str;
+        }
+
+        public override string ToStringJSONOnlyData(string s)
+        {
+            string str = base.ToStringJSONOnlyData(s);
+            return str;
+        }
+    }
+
+}
