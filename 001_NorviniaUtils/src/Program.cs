@@ -14,11 +14,13 @@ namespace Norvinia.Utils
             string logPath = Path.Combine(Directory.GetCurrentDirectory(), "mongodb\\Data\\log\\mongod.log");
             string dbPath = Path.Combine(Directory.GetCurrentDirectory(), "mongodb\\Data\\db");
 
-            // Only the top folder is created here; the Data\log and Data\db folders are not.
+            // The top folder and the Data\log and Data\db folders, which mongod needs to start.
             if (!Directory.Exists(mongodbDir))
             {
                 Directory.CreateDirectory(mongodbDir);
             }
+            Directory.CreateDirectory(Path.Combine(mongodbDir, "Data\\log"));
+            Directory.CreateDirectory(dbPath);
 
 
             // Any existing configuration file is replaced, so each run rewrites it.
