@@ -1036,14 +1036,14 @@ namespace Norvinia.Protocol
         //===                  "rn" add r/n newline
         //===                  "0" omit field if value is empty
 
-        static public void AddTextField(bool commaFirst, ref string s, string fieldname, string fieldvalue, string oper)
+        static public void AddTextField(bool isNotFirstItem, ref string s, string fieldname, string fieldvalue, string oper)
         {
 
             // Option "0" drops the whole field, including the leading comma, when the value is
             // null or empty.
             if ((oper != null) && (oper == "0") && (String.IsNullOrEmpty(fieldvalue))) return;
 
-            if (commaFirst) s += ", ";
+            if (isNotFirstItem) s += ", ";
             s += OperToString(oper);
             s += " \"" + fieldname + "\": ";
             if (fieldvalue == null)
