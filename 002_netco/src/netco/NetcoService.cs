@@ -135,6 +135,7 @@ namespace netco
                     break;
 
                 case "backup.restore":
+                    HandleMsgRestoreBackupSync(args, isSynchronous: false);
                     break;
 
                 case "update.check":
@@ -156,6 +157,10 @@ namespace netco
 
                 case "shutdown":
                     HandleMsgCgiShutdown(args);
+                    break;
+
+                case "trace":
+                    HandleMsgCgiTrace(args);
                     break;
 
 
@@ -235,7 +240,8 @@ namespace netco
             _ichIf.SendResponseAsFile(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "", "");
         }
 
-        private void HandleMsgRestoreBackupSync(IchReqHandlerArgs args)
+        // isSynchronous false answers at once and runs the restore without waiting for it
+        private void HandleMsgRestoreBackupSync(IchReqHandlerArgs args, bool isSynchronous = true)
         {
             string exepath = GetEnvPath(_settings.GetSetting("backupbin_path", ""));
             string backup_folder_setting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
@@ -252,6 +258,13 @@ namespace netco
             args.responseString = _ichIf.MakeJsonStatus(true, "Backup restore success.");
 
             ExecuteExt exec = new ExecuteExt();
+            if (!isSynchronous)
+            {
+                args.responseString = _ichIf.MakeJsonStatus(true, "Backup restore started.");
+                _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
+                exec.RunWithParams(command, restorePath + " " + backup_folder_setting + " " + options, exepath, isSynchronous: false);
+                return;
+            }
             exec.ExecuteLongRunningCommand(exepath, command, restorePath + " " + backup_folder_setting + " " + options);
             _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
         }
@@ -389,6 +402,7 @@ namespace netco
             ExecuteExt exec = new ExecuteExt();
             string command = Path.Combine(GetEnvPath(_settings.GetSetting("backupbin_path", "")), _settings.GetSetting("backup_cmd_file", ""));
             exec.RunWithParams(command, "", GetEnvPath(_settings.GetSetting("backupbin_path", "")), isSynchronous: false);
+            isExecuteInProgress = false;
         }
         // execute configurable command whenever something is requested (no backup, but like status / ping / tests )
         private void HandleExecConfigurableCmd(IchReqHandlerArgs args)

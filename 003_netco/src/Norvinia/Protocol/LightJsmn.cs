@@ -289,9 +289,13 @@ namespace Norvinia.Protocol
                 }
                 if (c == '\\')
                 {
-                    // Reads the character after a backslash without a bounds check, so a string
-                    // ending in a lone backslash throws instead of returning JSMN_ERROR_PART.
+                    // A backslash that ends the input leaves the string cut off, so it is partial.
                     parser.pos++;
+                    if (parser.pos >= js.Length)
+                    {
+                        parser.pos = start;
+                        return jsmnerr_t.JSMN_ERROR_PART;
+                    }
                     c = js[parser.pos];
                     switch (c)
                     {
