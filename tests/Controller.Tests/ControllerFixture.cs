@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Tests.Common;
 
 namespace Controller.Tests
@@ -12,9 +11,7 @@ namespace Controller.Tests
     public class ControllerFixture : IDisposable
     {
         public string Root = Path.Combine(Path.GetTempPath(), "controller-" + Guid.NewGuid().ToString("N"));
-        public int Port = Http.FreePort();
         public string Url;
-        private Thread _thread;
 
         public ControllerFixture()
         {
@@ -29,22 +26,7 @@ namespace Controller.Tests
                 "  \"backup_folder\": \"%NETCO_BACKUPS%\", \"restore_folder\": \"%NETCO_DATA%\",\n" +
                 "  \"update_check_cmd_file\": \"update_check.sh\", \"update_validate_cmd_file\": \"update_validate.sh\", \"update_do_cmd_file\": \"update_do.sh\",\n" +
                 "  \"accept_sfuncs\": \"touchit\", \"sfunc-touchit_cmd\": \"touch\", \"sfunc-touchit_params\": \"" + Path.Combine(Root, "touched") + "\" }");
-            Url = StartCore(Port, out _thread, "--settings", settings);
-        }
-
-        /// <summary>
-        /// Runs a Core with args and the port on a thread, as Program.Main runs it.
-        /// </summary>
-        public static string StartCore(int port, out Thread thread, params string[] args)
-        {
-            string[] all = new string[args.Length + 2];
-            args.CopyTo(all, 0);
-            all[args.Length] = "--port";
-            all[args.Length + 1] = port.ToString();
-            thread = new Thread(() => new netco.Core().Run(all)) { IsBackground = true };
-            thread.Start();
-            Http.WaitUntilServing(port);
-            return "http://127.0.0.1:" + port + "/";
+            Url = CoreRunner.Start("--settings", settings);
         }
 
         public void Dispose()

@@ -33,17 +33,13 @@ namespace Controller.Tests
         [Fact]
         public void HelpPrintsLogoAndOptions()
         {
-            var saved = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(sw);
             int rc;
-            try { rc = new netco.Core().Run(new[] { "--help" }); }
-            finally { Console.SetOut(saved); }
+            string help = CoreRunner.Help(out rc);
             Assert.Equal(0, rc);
-            Assert.Contains("NETCO Controller", sw.ToString());
-            Assert.Contains("CONTROLLER", sw.ToString());
-            Assert.Contains("--settings <file>", sw.ToString());
-            Assert.Contains("--port <n>", sw.ToString());
+            Assert.Contains("NETCO Controller", help);
+            Assert.Contains("CONTROLLER", help);
+            Assert.Contains("--settings <file>", help);
+            Assert.Contains("--port <n>", help);
         }
 
         [Fact]
@@ -61,9 +57,8 @@ namespace Controller.Tests
         [Fact]
         public void ShutdownEndsRun()
         {
-            int port = Http.FreePort();
             Thread thread;
-            string url = ControllerFixture.StartCore(port, out thread);
+            string url = CoreRunner.Start(out thread);
             Assert.Contains("shutdown", Http.PostJson(url, "{\"verb\":\"shutdown\"}").Body);
             Assert.True(thread.Join(30000));
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Tests.Common;
 
 namespace Ich.Tests
@@ -25,29 +24,7 @@ namespace Ich.Tests
                 "{ \"_id\": 9, \"username\": \"cid\", \"password\": \"old\", \"firstname\": \"Cid\", \"lastname\": \"C\", \"tmo_session_s\": 600, \"url_landing\": \"/l\", \"url_last\": \"\", \"grp_id\": 4 } ] }");
             _ds = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Http.RepoFolder("stubs"), "ds", "ds.py") + "\" --port " + DsPort + " --users \"" + UsersFile + "\"") { UseShellExecute = false });
             Http.WaitUntilServing(DsPort);
-            Url = StartHub("--sec_db_address", "http://127.0.0.1:" + DsPort + "/");
-        }
-
-        /// <summary>
-        /// Runs a hub's Core with args on a free port, on a thread, as Program.Main runs it.
-        /// </summary>
-        public static string StartHub(params string[] args)
-        {
-            Thread thread;
-            return StartHub(out thread, args);
-        }
-
-        public static string StartHub(out Thread thread, params string[] args)
-        {
-            int port = Http.FreePort();
-            string[] all = new string[args.Length + 2];
-            args.CopyTo(all, 0);
-            all[args.Length] = "--port";
-            all[args.Length + 1] = port.ToString();
-            thread = new Thread(() => new netco.Core().Run(all)) { IsBackground = true };
-            thread.Start();
-            Http.WaitUntilServing(port);
-            return "http://127.0.0.1:" + port + "/";
+            Url = CoreRunner.Start("--sec_db_address", "http://127.0.0.1:" + DsPort + "/");
         }
 
         public void Dispose()

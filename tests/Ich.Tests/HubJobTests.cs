@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading;
 using Tests.Common;
 using Xunit;
@@ -31,13 +30,8 @@ namespace Ich.Tests
         [Fact]
         public void HelpShowsTheHubOptionsAfterTheSharedOnes()
         {
-            var saved = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(sw);
             int rc;
-            try { rc = new netco.Core().Run(new[] { "--help" }); }
-            finally { Console.SetOut(saved); }
-            string help = sw.ToString();
+            string help = CoreRunner.Help(out rc);
             Assert.Equal(0, rc);
             Assert.Contains("NETCO System Intercom Hub (ICH)", help);
             Assert.True(help.IndexOf("--traceport <n>") > 0);
@@ -74,7 +68,7 @@ namespace Ich.Tests
         [Fact]
         public void LoginWithTheDsDownAnswersAnErrorAndTheHubKeepsRunning()
         {
-            string url = HubFixture.StartHub("--sec_db_address", "http://127.0.0.1:" + Http.FreePort() + "/");
+            string url = CoreRunner.Start("--sec_db_address", "http://127.0.0.1:" + Http.FreePort() + "/");
             var answer = new netco.CybeBexAuthFrame(Login(url, "ann", "pw1")).Content;
             Assert.Equal("error", answer.status);
             Assert.Equal("failed", answer.authstatus);
@@ -109,7 +103,7 @@ namespace Ich.Tests
         [Fact]
         public void AnotherSecDbProcessNameIsRefusedByTheDs()
         {
-            string url = HubFixture.StartHub("--sec_db_address", "http://127.0.0.1:" + _h.DsPort + "/", "--sec_db_processname", "ds_9");
+            string url = CoreRunner.Start("--sec_db_address", "http://127.0.0.1:" + _h.DsPort + "/", "--sec_db_processname", "ds_9");
             var answer = new netco.CybeBexAuthFrame(Login(url, "ann", "pw1")).Content;
             Assert.Equal("failed", answer.authstatus);
             Assert.Contains("ich-dst 'ds_9' is not this process 'ds_0'", answer.error);
@@ -120,7 +114,7 @@ namespace Ich.Tests
         public void CustomHeadersOffDropsTheIchHeaders()
         {
             Assert.Equal("tester", Http.PostJson(_h.Url, "{\"verb\":\"status\"}", ichSrc: "tester").Headers["ich-dst"]);
-            string url = HubFixture.StartHub("--sec_db_address", "http://127.0.0.1:" + _h.DsPort + "/", "--customheaderenable", "false");
+            string url = CoreRunner.Start("--sec_db_address", "http://127.0.0.1:" + _h.DsPort + "/", "--customheaderenable", "false");
             var r = Http.PostJson(url, "{ \"verb\": \"auth.login\", \"username\": \"ann\", \"password\": \"pw1\" }", ichSrc: "tester");
             Assert.Equal("ok", new netco.CybeBexAuthFrame(r.Body).Content.authstatus);
             Assert.Null(r.Headers["ich-src"]);
@@ -132,7 +126,7 @@ namespace Ich.Tests
         public void StatusUnknownVerbGetAndShutdownAnswerAsInTheController()
         {
             Thread thread;
-            string url = HubFixture.StartHub(out thread);
+            string url = CoreRunner.Start(out thread);
             Assert.Contains("\"processname\": \"ich_0\",  \"servicename\": \"ich\"", Http.PostJson(url, "{\"verb\":\"statusquery\"}").Body);
             Assert.Contains("\"error\": \"ICH: unknown verb 'what'\"", Http.PostJson(url, "{\"verb\":\"what\"}").Body);
             Assert.Contains("this is ECHO response from ich_0", Http.Get(url).Body);
