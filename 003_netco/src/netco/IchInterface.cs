@@ -34,7 +34,6 @@ namespace netco
             }
         }
 
-        public int port;
         public bool customHeaderEnable;
 
         private string _hostProcessName = "";
@@ -44,7 +43,6 @@ namespace netco
 
         public IchInterface(int port, bool customHeaderEnable)
         {
-            this.port = port;
             this.customHeaderEnable = customHeaderEnable;
             _listener.Prefixes.Add("http://*:" + port + "/");
         }
