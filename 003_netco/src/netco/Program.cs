@@ -2,9 +2,11 @@ namespace netco
 {
     internal class Program
     {
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
-            return new Core().Run(args);
+            // Environment.Exit, not a return: after Main returns, Mono can wait up to a minute for
+            // an idle thread pool thread before the process ends.
+            System.Environment.Exit(new Core().Run(args));
         }
     }
 }
