@@ -162,6 +162,8 @@ namespace Controller.Tests
             var r = Http.Send("POST", _c.Url + "msg?dfile=up.bin", "application/octet-stream", new byte[] { 0, 1, 2, 255 });
             Assert.Contains("file upload  processed at controller_t", r.Body);
             Assert.Equal(new byte[] { 0, 1, 2, 255 }, File.ReadAllBytes(Path.Combine(Dir("uploads"), "up.bin")));
+            // a file that can't be written is an error, not a success
+            Assert.Contains("\"status\": \"error\"", Http.Send("POST", _c.Url + "msg?dfile=nodir/up.bin", "application/octet-stream", new byte[] { 0 }).Body);
         }
 
         [Fact]

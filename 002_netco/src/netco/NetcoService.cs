@@ -22,6 +22,7 @@ namespace netco
     public class NetcoService : NetcoServiceBase
     {
         private static bool isExecuteInProgress = false; // as long as execute is going on, do not allow new ones
+        private static readonly object executeLock = new object();
 
         public ExecuteExt.ProcessOutputHandler OnProcessOutput;
 
@@ -104,7 +105,7 @@ namespace netco
             else err = LightJsmn.jsmnerr_t.JSMN_ERROR_INVAL;
             string dfile = args.ichReq.DFile;            
             
-            Trace.Debug("NetcoSvc.HdleIncoJsonRq( )  DFile=" + dfile + " IsFile=" + args.ichReq.IsFile().ToString() + " Length=" + args.body.GetLength().ToString());
+            Trace.Debug("NetcoSvc.HdleIncoJsonRq( )  DFile=" + dfile + " IsFile=" + args.ichReq.IsFile().ToString() + " Length=" + (args.body == null ? 0 : args.body.GetLength()).ToString());
             if (args.ichReq.IsFile() && !String.IsNullOrEmpty(dfile))
             {
                 HandleFileUpload(args);
@@ -185,6 +186,13 @@ namespace netco
                 if (fileUploadTargetFolder == ".") { fileUploadTargetFolder = ""; }
                 if (dfile.IndexOf(OSExpert.GetPathSeparatorChar()) == 0) dfile = dfile.Substring(1);
                 if (fileUploadTargetFolder.Length > 0) dfile = fileUploadTargetFolder + OSExpert.GetPathSeparatorChar() + dfile;
+                if (!IsPathInsideFolder(fileUploadTargetFolder.Length > 0 ? fileUploadTargetFolder : ".", dfile))
+                {
+                    Trace.Error("ERROR: upload to '" + dfile + "' outside of uploads folder refused");
+                    args.responseString = _ichIf.MakeJsonStatus(false, "file upload  processed at " + _processName, "upload outside of uploads folder refused");
+                    _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
+                    return;
+                }
                 
                 Trace.Debug("NetcoSvc.HdleIncoJsonRq( ): Saving file to '" + dfile + "'");
                 try
@@ -194,6 +202,9 @@ namespace netco
                 catch (Exception e)
                 {
                     Trace.Error("ERROR: Writing file upload to " + dfile + " failed: " + e.Message);
+                    args.responseString = _ichIf.MakeJsonStatus(false, "file upload  processed at " + _processName, e.Message);
+                    _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
+                    return;
                 }
             }
             Trace.Msg("NetcoSvc.HdleIncoJsonRq( ) File  from '" + args.ichReq.src + "' to '" + args.ichReq.dst + "'");
@@ -214,7 +225,7 @@ namespace netco
                 foreach (string file in files)
                 {
                     json +=  String.Format("{{\"filename\":\"{0}\",\"created\":\"{1}\"}}{2}", 
-                        file.Substring(_backupfoldersetting.Length + 1),
+                        Path.GetFileName(file),
                         File.GetCreationTime(file).ToString(),
                         ",");
                     count++;
@@ -225,6 +236,7 @@ namespace netco
             catch (Exception ex)
             {
                 Trace.Error("HandleMsgGetBackup ERROR: " + ex.Message);
+                json = _ichIf.MakeJsonStatus(false, "request processed at " + _processName, ex.Message);
             }
 
             args.responseString = json; ;
@@ -347,62 +359,79 @@ namespace netco
 
         private void HandleMsgTakeBackupSync(IchReqHandlerArgs args)
         {
-            if (isExecuteInProgress)
+            lock (executeLock)
             {
-                Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
-                return;
+                if (isExecuteInProgress)
+                {
+                    Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
+                    _ichIf.SendResponse(ref args.ichReq, _ichIf.MakeJsonStatus(false, "request processed at " + _processName, "previous backup process still running"), IchInterface.RespStatus.OK, "");
+                    return;
+                }
+                isExecuteInProgress = true;
             }
-            isExecuteInProgress = true;
+            try
+            {
+                var wanted_func = args.sfunc;
+                var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
+                var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
+                var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
 
-            var wanted_func = args.sfunc;
-            var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
-            var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
-            var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
+                string json;
+                json = _ichIf.MakeJsonStatus(true, "Backup created.");
+                json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
+                args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
 
-            string json;
-            json = _ichIf.MakeJsonStatus(true, "Backup created.");
-            json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
-            args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
+                #region Take the backup and wait for it
+                const string UPDATE_CLIENT_DIRECTORY = "app-lib\\updater\\client\\";
+                var cwd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UPDATE_CLIENT_DIRECTORY);
+                string command = _settings.GetSetting("backup_cmd_file", "");
+                string exepath = GetEnvPath(_settings.GetSetting("backupbin_path", ""));
+                string backup_folder_setting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
+                ExecuteExt exec = new ExecuteExt();
+                exec.ExecuteLongRunningCommand(exepath, command, backup_folder_setting);
+                #endregion
 
-            #region Update cheating temporarily
-            const string UPDATE_CLIENT_DIRECTORY = "app-lib\\updater\\client\\";
-            var cwd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UPDATE_CLIENT_DIRECTORY);
-            string command = _settings.GetSetting("update_do_cmd_file", "");
-            string exepath = GetEnvPath(_settings.GetSetting("backupbin_path", ""));
-            string backup_folder_setting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
-            ExecuteExt exec = new ExecuteExt();
-            exec.ExecuteLongRunningCommand(exepath, command, backup_folder_setting);
-            #endregion
-
-            _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
-            isExecuteInProgress = false;
-
+                _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
+            }
+            finally
+            {
+                isExecuteInProgress = false;
+            }
         }
 
         private void HandleMsgTakeBackup(IchReqHandlerArgs args)
         {
-            if (isExecuteInProgress)
+            lock (executeLock)
             {
-                Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
-                return;
+                if (isExecuteInProgress)
+                {
+                    Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
+                    _ichIf.SendResponse(ref args.ichReq, _ichIf.MakeJsonStatus(false, "request processed at " + _processName, "previous backup process still running"), IchInterface.RespStatus.OK, "");
+                    return;
+                }
+                isExecuteInProgress = true;
             }
-            isExecuteInProgress = true;
+            try
+            {
+                var wanted_func = args.sfunc;
+                var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
+                var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
+                var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
 
-            var wanted_func = args.sfunc;
-            var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
-            var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
-            var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
+                string json;
+                json = _ichIf.MakeJsonStatus(true, "Backup created.");
+                json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
+                args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
+                _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
 
-            string json;
-            json = _ichIf.MakeJsonStatus(true, "Backup created.");
-            json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
-            args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
-            _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
-
-            ExecuteExt exec = new ExecuteExt();
-            string command = Path.Combine(GetEnvPath(_settings.GetSetting("backupbin_path", "")), _settings.GetSetting("backup_cmd_file", ""));
-            exec.RunWithParams(command, "", GetEnvPath(_settings.GetSetting("backupbin_path", "")), isSynchronous: false);
-            isExecuteInProgress = false;
+                ExecuteExt exec = new ExecuteExt();
+                string command = Path.Combine(GetEnvPath(_settings.GetSetting("backupbin_path", "")), _settings.GetSetting("backup_cmd_file", ""));
+                exec.RunWithParams(command, "", GetEnvPath(_settings.GetSetting("backupbin_path", "")), isSynchronous: false);
+            }
+            finally
+            {
+                isExecuteInProgress = false;
+            }
         }
         // execute configurable command whenever something is requested (no backup, but like status / ping / tests )
         private void HandleExecConfigurableCmd(IchReqHandlerArgs args)
@@ -451,7 +480,7 @@ namespace netco
             if (args.sfunc != "msg" && args.sfunc.Length > 0)
             {
                 Trace.Msg("SFUNC='" + args.sfunc +"' checking..");
-                if (_settings.GetSetting("accept_sfuncs", "").ToLower().Contains(args.sfunc))
+                if (Array.IndexOf(_settings.GetSetting("accept_sfuncs", "").ToLower().Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries), args.sfunc) >= 0)
                 {
                     Trace.Msg("SFUNC='" + args.sfunc + "' accepted. Trying to execute");
                     HandleExecConfigurableCmd(args);                    

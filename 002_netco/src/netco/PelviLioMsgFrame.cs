@@ -34,7 +34,7 @@ namespace netco
         public bool FromJsonMessage(VariantBody jsonMsg)
         {
             var jsmn = new LightJsmn();
-            var res = jsmn.Parse(jsonMsg.GetText());
+            var res = jsmn.Parse(jsonMsg == null ? "{}" : jsonMsg.GetText());
             if (res != LightJsmn.jsmnerr_t.JSMN_SUCCESS) return false;
 
             Content.trnid = jsmn.TryGetStringValue(ctrnid);
