@@ -29,6 +29,9 @@ namespace Controller.Tests
             Assert.False(jsmn.HasKey("z"));
             Assert.Equal("", jsmn.TryGetStringValue("a.z"));
             Assert.Equal(7, jsmn.TryGetIntValue("z", 7));
+            // the same instance parses the next document from its start
+            Assert.Equal(LightJsmn.jsmnerr_t.JSMN_SUCCESS, jsmn.Parse("{ \"z\": 3 }"));
+            Assert.Equal(3, jsmn.TryGetIntValue("z", 7));
         }
 
         [Theory]

@@ -93,10 +93,11 @@ namespace Ich.Tests
         [Fact]
         public void PasswordChangeLetsOnlyTheNewPasswordSignIn()
         {
-            string change = "{ \"verb\": \"auth.password\", \"username\": \"cid\", \"password\": \"old\", \"newpassword\": \"new\" }";
+            // the new password holds a brace, a quote and a backslash, written as JSON escapes
+            string change = "{ \"verb\": \"auth.password\", \"username\": \"cid\", \"password\": \"old\", \"newpassword\": \"n{e\\\"w\\\\\" }";
             Assert.Equal("ok", new netco.CybeBexAuthFrame(Http.PostJson(_h.Url, change).Body).Content.authstatus);
             Assert.Equal("failed", new netco.CybeBexAuthFrame(Login(_h.Url, "cid", "old")).Content.authstatus);
-            Assert.Equal("ok", new netco.CybeBexAuthFrame(Login(_h.Url, "cid", "new")).Content.authstatus);
+            Assert.Equal("ok", new netco.CybeBexAuthFrame(Login(_h.Url, "cid", "n{e\\\"w\\\\")).Content.authstatus);
             Assert.Equal("failed", new netco.CybeBexAuthFrame(Http.PostJson(_h.Url, change).Body).Content.authstatus);
         }
 

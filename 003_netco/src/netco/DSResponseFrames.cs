@@ -43,7 +43,8 @@ namespace netco
             if( jsonMsg.IndexOf("[") == 0 )
             {
                 int idx = jsonMsg.LastIndexOf("]");
-                // If the message starts with '[' but has no ']', idx is -1 and Substring throws.
+                // A message that starts with '[' but has no ']' is cut off, so it does not parse.
+                if (idx < 0) return false;
                 jsonMsg = jsonMsg.Substring(1, idx - 1);
 
                 Trace.Debug("DsMessages:DSUserResponseFrame.Parse( ) : adj.JSON length = " + jsonMsg.Length); 
@@ -86,8 +87,7 @@ namespace netco
             frmContent.user_group = jsonp.TryGetStringValue("read[0].grp_id");
             frmContent.user_group_id = jsonp.TryGetStringValue("read[0].grp_id._id");
 
-            // Lowercased so callers can compare status without case; this throws if status is
-            // null, so it must stay after the reads.
+            // Lowercased so callers can compare status without case; a missing status reads as "".
             frmContent.status = frmContent.status.ToLower();
         }
         
@@ -203,6 +203,7 @@ namespace netco
             if( jsonMsg.IndexOf("[") == 0 )
             {
                 int idx = jsonMsg.LastIndexOf("]");
+                if (idx < 0) return false;
                 jsonMsg = jsonMsg.Substring(1, idx - 1);
 
                 Trace.Debug("DsMessages:DSUpdateResponseFrame.Parse( ) : adj.JSON = " + jsonMsg); 
@@ -227,7 +228,7 @@ namespace netco
             frmContent.error = jsonp.TryGetStringValue("error");
             frmContent.read = jsonp.TryGetStringValue("read[0].");
 
-            // Lowercasing needs status to be present; a reply without it throws here.
+            // A reply without status reads it as "", which is lowercased like any other.
             frmContent.status = frmContent.status.ToLower();
         }
         

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 //== namespaces ==
 
 namespace Norvinia.Protocol
@@ -351,6 +352,7 @@ namespace Norvinia.Protocol
         {
             jsmnerr_t err = jsmnerr_t.JSMN_SUCCESS;
             num_tokens_out = 0;
+            Init();
             scan_only_mode = 1;
             err = _parse(1, js_in);
             scan_only_mode = 0;
@@ -370,6 +372,7 @@ namespace Norvinia.Protocol
 
         public jsmnerr_t Parse(string js_in)
         {
+            Init();
             return _parse(0, js_in);
         }
 
@@ -387,8 +390,8 @@ namespace Norvinia.Protocol
             _nextIsKey = true;
 
             this.js = js_in;
-            // The token list is replaced on every parse, but parser.pos and toknext are not reset
-            // here. Call Init() before parsing a second document with the same instance.
+            // The token list is replaced on every parse; Parse() and ParseTokenCount() call Init()
+            // first, so an instance can parse one document after another.
             tokens = new List<jsmntok_t>();
             while (parser.pos < js_in.Length)
             {
@@ -603,9 +606,10 @@ namespace Norvinia.Protocol
             buf_out = "";
             jsmntok_t tok = GetToken(index);
             if (tok == null) return jsmnerr_t.JSMN_ERROR_IOOBOUNDS;
-            // Uses end - start, so a primitive's text loses its last character because its end is
-            // inclusive. GetValue and TryGetIntValue read values through this.
+            // Uses end - start, as every token's end is exclusive; a string's or key's escape
+            // sequences are expanded. GetValue and TryGetIntValue read values through this.
             buf_out = js.Substring(tok.start, tok.end - tok.start);
+            if (tok.type == jsmntype_t.JSMN_STRING || tok.type == jsmntype_t.JSMN_KEY) buf_out = UnescapeString(buf_out);
             return jsmnerr_t.JSMN_SUCCESS;
         }
 
@@ -1055,14 +1059,61 @@ namespace Norvinia.Protocol
                 s += "null";
                 return;
             }
-            // A value containing '{' is inserted as raw JSON without quotes; any other text is
-            // quoted but not escaped.
-            if (fieldvalue.IndexOf("{") < 0)
+            // A value starting with '{' is inserted as raw JSON without quotes; any other text is
+            // quoted and escaped.
+            if (fieldvalue.TrimStart().IndexOf("{") != 0)
             {
-                s += "\"" + fieldvalue + "\"";
+                s += "\"" + EscapeString(fieldvalue) + "\"";
                 return;
             }
             s += (fieldvalue);
+        }
+
+        // writes text as the inside of a JSON string: quote, backslash and control characters
+        // escaped
+        static private string EscapeString(string text)
+        {
+            StringBuilder sb = new StringBuilder(text.Length);
+            foreach (char c in text)
+            {
+                if (c == '\"' || c == '\\') sb.Append('\\').Append(c);
+                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
+        // expands the escape sequences of a JSON string's inside, the reverse of EscapeString
+        static private string UnescapeString(string text)
+        {
+            if (text.IndexOf('\\') < 0) return text;
+            StringBuilder sb = new StringBuilder(text.Length);
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '\\' && i + 1 < text.Length)
+                {
+                    c = text[++i];
+                    int code;
+                    switch (c)
+                    {
+                        case 'b': c = '\b'; break;
+                        case 'f': c = '\f'; break;
+                        case 'n': c = '\n'; break;
+                        case 'r': c = '\r'; break;
+                        case 't': c = '\t'; break;
+                        case 'u':
+                            if (i + 4 < text.Length && Int32.TryParse(text.Substring(i + 1, 4), System.Globalization.NumberStyles.HexNumber, null, out code))
+                            {
+                                c = (char)code;
+                                i += 4;
+                            }
+                            break;
+                    }
+                }
+                sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         //===================================
