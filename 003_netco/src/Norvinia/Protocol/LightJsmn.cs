@@ -243,10 +243,9 @@ namespace Norvinia.Protocol
                 parser.pos = start;
                 return jsmnerr_t.JSMN_ERROR_NOMEM;
             }
-            // The end index steps back onto the last character of the primitive, so end is
-            // inclusive here, unlike strings and containers, whose end is exclusive. For "12,"
-            // starting at 5, the scan stops past the comma at 8, pos becomes 7 and the token spans
-            // 5..7.
+            // The end index steps back onto the delimiter, so end is exclusive here as for strings
+            // and containers. For "12," starting at 5, the scan stops past the comma at 8, pos
+            // becomes 7 and the token spans 5..6.
             parser.pos--;
             fill_token(ref token, jsmntype_t.JSMN_PRIMITIVE, start, parser.pos);
             token.parent = parser.toksuper;
