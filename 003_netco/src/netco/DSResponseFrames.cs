@@ -61,31 +61,31 @@ namespace netco
         {
             DsUserResponseContent frmContent = this.GetContent();
 
-            frmContent.verb = jsonp.TryGetStringValue("verb");
-            frmContent.verbattr = jsonp.TryGetStringValue("verbattr");
+            frmContent.verb = jsonp.TryGetStringValue(DsUserResponseContent.cverb);
+            frmContent.verbattr = jsonp.TryGetStringValue(DsUserResponseContent.cverbattr);
 
-            frmContent.status = jsonp.TryGetStringValue("status");
-            frmContent.ts = jsonp.TryGetStringValue("ts");
-            frmContent.error = jsonp.TryGetStringValue("error");
+            frmContent.status = jsonp.TryGetStringValue(DsUserResponseContent.cstatus);
+            frmContent.ts = jsonp.TryGetStringValue(DsUserResponseContent.cts);
+            frmContent.error = jsonp.TryGetStringValue(DsUserResponseContent.cerror);
             // Read with the key "read[0]." in the same dotted-path form as the fields below.
-            frmContent.read = jsonp.TryGetStringValue("read[0].");
+            frmContent.read = jsonp.TryGetStringValue(DsUserResponseContent.cread);
             
             // A missing _id gives 0, so 0 cannot be told apart from an absent user.
-            frmContent.user_id = jsonp.TryGetIntValue("read[0]._id", 0);
-            frmContent.user_username = jsonp.TryGetStringValue("read[0].username");
-            frmContent.user_password = jsonp.TryGetStringValue("read[0].password");
-            frmContent.user_firstname = jsonp.TryGetStringValue("read[0].firstname");
-            frmContent.user_lastname = jsonp.TryGetStringValue("read[0].lastname");
+            frmContent.user_id = jsonp.TryGetIntValue(DsUserResponseContent.c_u_id, 0);
+            frmContent.user_username = jsonp.TryGetStringValue(DsUserResponseContent.c_u_username);
+            frmContent.user_password = jsonp.TryGetStringValue(DsUserResponseContent.c_u_password);
+            frmContent.user_firstname = jsonp.TryGetStringValue(DsUserResponseContent.c_u_firstname);
+            frmContent.user_lastname = jsonp.TryGetStringValue(DsUserResponseContent.c_u_lastname);
 
             // A missing session timeout falls back to 600 seconds.
-            frmContent.user_tmo_session_s = jsonp.TryGetIntValue("read[0].tmo_session_s", 600);
-            frmContent.user_url_landing = jsonp.TryGetStringValue("read[0].url_landing");
-            frmContent.user_url_last = jsonp.TryGetStringValue("read[0].url_last");
+            frmContent.user_tmo_session_s = jsonp.TryGetIntValue(DsUserResponseContent.c_u_tmo_session, 600);
+            frmContent.user_url_landing = jsonp.TryGetStringValue(DsUserResponseContent.c_u_url_landing);
+            frmContent.user_url_last = jsonp.TryGetStringValue(DsUserResponseContent.c_u_url_last);
 
             // Both the group value and its nested _id are read; which one is filled depends on how
             // the store returns grp_id.
-            frmContent.user_group = jsonp.TryGetStringValue("read[0].grp_id");
-            frmContent.user_group_id = jsonp.TryGetStringValue("read[0].grp_id._id");
+            frmContent.user_group = jsonp.TryGetStringValue(DsUserResponseContent.c_ugrp);
+            frmContent.user_group_id = jsonp.TryGetStringValue(DsUserResponseContent.c_ugrp_id);
 
             // Lowercased so callers can compare status without case; a missing status reads as "".
             frmContent.status = frmContent.status.ToLower();
@@ -116,13 +116,13 @@ namespace netco
             string stmp = " {";
 
             // The first field passes false so no leading comma is added; the rest pass true.
-            LightJsmn.AddIntField(false, ref stmp, "read[0]._id".Replace("read[0].", ""), Content.user_id, s);
-            LightJsmn.AddTextField(true, ref stmp, "read[0].username".Replace("read[0].", ""), Content.user_username, s);
-            LightJsmn.AddTextField(true, ref stmp, "read[0].firstname".Replace("read[0].", ""), Content.user_firstname, s);
-            LightJsmn.AddTextField(true, ref stmp, "read[0].lastname".Replace("read[0].", ""), Content.user_lastname, s);
-            LightJsmn.AddIntField(true, ref stmp, "read[0].tmo_session_s".Replace("read[0].", ""), Content.user_tmo_session_s, s);
-            LightJsmn.AddTextField(true, ref stmp, "read[0].url_landing".Replace("read[0].", ""), Content.user_url_landing, s);
-            LightJsmn.AddTextField(true, ref stmp, "read[0].url_last".Replace("read[0].", ""), Content.user_url_last, s);
+            LightJsmn.AddIntField(false, ref stmp, DsUserResponseContent.c_u_id.Replace(DsUserResponseContent.cread, ""), Content.user_id, s);
+            LightJsmn.AddTextField(true, ref stmp, DsUserResponseContent.c_u_username.Replace(DsUserResponseContent.cread, ""), Content.user_username, s);
+            LightJsmn.AddTextField(true, ref stmp, DsUserResponseContent.c_u_firstname.Replace(DsUserResponseContent.cread, ""), Content.user_firstname, s);
+            LightJsmn.AddTextField(true, ref stmp, DsUserResponseContent.c_u_lastname.Replace(DsUserResponseContent.cread, ""), Content.user_lastname, s);
+            LightJsmn.AddIntField(true, ref stmp, DsUserResponseContent.c_u_tmo_session.Replace(DsUserResponseContent.cread, ""), Content.user_tmo_session_s, s);
+            LightJsmn.AddTextField(true, ref stmp, DsUserResponseContent.c_u_url_landing.Replace(DsUserResponseContent.cread, ""), Content.user_url_landing, s);
+            LightJsmn.AddTextField(true, ref stmp, DsUserResponseContent.c_u_url_last.Replace(DsUserResponseContent.cread, ""), Content.user_url_last, s);
 
             stmp += " } ";
             return stmp;
@@ -220,13 +220,13 @@ namespace netco
         {
             DsUpdateResponseContent frmContent = this.GetContent();
 
-            frmContent.verb = jsonp.TryGetStringValue("verb");
-            frmContent.verbattr = jsonp.TryGetStringValue("verbattr");
+            frmContent.verb = jsonp.TryGetStringValue(DsUpdateResponseContent.cverb);
+            frmContent.verbattr = jsonp.TryGetStringValue(DsUpdateResponseContent.cverbattr);
 
-            frmContent.status = jsonp.TryGetStringValue("status");
-            frmContent.ts = jsonp.TryGetStringValue("ts");
-            frmContent.error = jsonp.TryGetStringValue("error");
-            frmContent.read = jsonp.TryGetStringValue("read[0].");
+            frmContent.status = jsonp.TryGetStringValue(DsUpdateResponseContent.cstatus);
+            frmContent.ts = jsonp.TryGetStringValue(DsUpdateResponseContent.cts);
+            frmContent.error = jsonp.TryGetStringValue(DsUpdateResponseContent.cerror);
+            frmContent.read = jsonp.TryGetStringValue(DsUpdateResponseContent.cread);
 
             // A reply without status reads it as "", which is lowercased like any other.
             frmContent.status = frmContent.status.ToLower();

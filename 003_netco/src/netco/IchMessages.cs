@@ -98,12 +98,12 @@ namespace netco
                 SetContent(frmContent);
             }
 
-            frmContent.verb = jsonp.TryGetStringValue("verb");
-            frmContent.verbattr = jsonp.TryGetStringValue("verbattr");
-            frmContent.error = jsonp.TryGetStringValue("error");
-            frmContent.trnid = jsonp.TryGetStringValue("trnid");
-            frmContent.message = jsonp.TryGetStringValue("message");
-            frmContent.status = jsonp.TryGetStringValue("status");
+            frmContent.verb = jsonp.TryGetStringValue(IchMsgBaseContent.cverb);
+            frmContent.verbattr = jsonp.TryGetStringValue(IchMsgBaseContent.cverbattr);
+            frmContent.error = jsonp.TryGetStringValue(IchMsgBaseContent.cerror);
+            frmContent.trnid = jsonp.TryGetStringValue(IchMsgBaseContent.ctrnid);
+            frmContent.message = jsonp.TryGetStringValue(IchMsgBaseContent.cmessage);
+            frmContent.status = jsonp.TryGetStringValue(IchMsgBaseContent.cstatus);
         }
 
         /// <summary>
@@ -141,12 +141,12 @@ namespace netco
         {
             string str = "";
 
-            LightJsmn.AddTextField(false, ref str, "trnid", this.GetContent().trnid, s);
-            LightJsmn.AddTextField(true, ref str, "verb", this.GetContent().verb, s);
-            LightJsmn.AddTextField(true, ref str, "verbattr", this.GetContent().verbattr, s);
-            LightJsmn.AddTextField(true, ref str, "status", this.GetContent().status, s);
-            LightJsmn.AddTextField(true, ref str, "error", this.GetContent().error, s);
-            LightJsmn.AddTextField(true, ref str, "message", this.GetContent().message, s);
+            LightJsmn.AddTextField(false, ref str, IchMsgBaseContent.ctrnid, this.GetContent().trnid, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgBaseContent.cverb, this.GetContent().verb, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgBaseContent.cverbattr, this.GetContent().verbattr, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgBaseContent.cstatus, this.GetContent().status, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgBaseContent.cerror, this.GetContent().error, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgBaseContent.cmessage, this.GetContent().message, s);
             return str;
         }
 
@@ -226,15 +226,15 @@ namespace netco
             // Header fields are filled first, then the sign-in fields on the same object.
             base.ExtractContent();
             
-            frmContent.origin_ip = jsonp.TryGetStringValue("originip");
-            frmContent.servicename = jsonp.TryGetStringValue("servicename");
-            frmContent.username = jsonp.TryGetStringValue("username");
-            frmContent.password = jsonp.TryGetStringValue("password");
-            frmContent.newpassword = jsonp.TryGetStringValue("newpassword");
-            frmContent.authstatus = jsonp.TryGetStringValue("authstatus");
-            frmContent.securesessionid = jsonp.TryGetStringValue("securesessionid");
-            frmContent.groupinfo_json = jsonp.TryGetStringValue("groupinfo");
-            frmContent.userinfo_json = jsonp.TryGetStringValue("userinfo");
+            frmContent.origin_ip = jsonp.TryGetStringValue(IchMsgAuthContent.coriginip);
+            frmContent.servicename = jsonp.TryGetStringValue(IchMsgAuthContent.cservicename);
+            frmContent.username = jsonp.TryGetStringValue(IchMsgAuthContent.cusername);
+            frmContent.password = jsonp.TryGetStringValue(IchMsgAuthContent.cpassword);
+            frmContent.newpassword = jsonp.TryGetStringValue(IchMsgAuthContent.cnewpassword);
+            frmContent.authstatus = jsonp.TryGetStringValue(IchMsgAuthContent.cauthstatus);
+            frmContent.securesessionid = jsonp.TryGetStringValue(IchMsgAuthContent.csecuresessionid);
+            frmContent.groupinfo_json = jsonp.TryGetStringValue(IchMsgAuthContent.cgroupinfo);
+            frmContent.userinfo_json = jsonp.TryGetStringValue(IchMsgAuthContent.cuserinfo);
         }
 
         /// <summary>
@@ -255,13 +255,13 @@ namespace netco
             // Adds ", " before the sign-in fields, which is why the first call below passes false.
             string str = base.ToStringJSONOnlyHeaders(s) + ", ";
 
-            LightJsmn.AddTextField(false, ref str, "originip", this.Content.origin_ip, s);
-            LightJsmn.AddTextField(true, ref str, "servicename", this.Content.servicename, s);
-            LightJsmn.AddTextField(true, ref str, "username", this.Content.username, s);
-            LightJsmn.AddTextField(true, ref str, "password", this.Content.password, s);
-            LightJsmn.AddTextField(true, ref str, "newpassword", this.Content.newpassword, s);
-            LightJsmn.AddTextField(true, ref str, "authstatus", this.Content.authstatus, s);
-            LightJsmn.AddTextField(true, ref str, "securesessionid", this.Content.securesessionid, s);
+            LightJsmn.AddTextField(false, ref str, IchMsgAuthContent.coriginip, this.Content.origin_ip, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.cservicename, this.Content.servicename, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.cusername, this.Content.username, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.cpassword, this.Content.password, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.cnewpassword, this.Content.newpassword, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.cauthstatus, this.Content.authstatus, s);
+            LightJsmn.AddTextField(true, ref str, IchMsgAuthContent.csecuresessionid, this.Content.securesessionid, s);
 
             // The stored JSON is added as raw text, not quoted, so it must already be valid JSON;
             // an empty or null value leaves the key out.
