@@ -112,8 +112,7 @@ namespace netco
                 return;
             }
             if (err != LightJsmn.jsmnerr_t.JSMN_SUCCESS) { Trace.Error("NetcoSvc.HdleIncoJsonRq( ) - parsing JSON string failed"); return; }
-            PelviLioMsgFrame nconsample = new PelviLioMsgFrame();
-            var nconF = nconsample;
+            PelviLioMsgFrame nconF = new PelviLioMsgFrame();
             nconF.FromJsonMessage(args.body);
             string verb = nconF.GetContent().verb.ToLower();
             Trace.Debug("NetcoSrv.HdleIncoJsonReq( ) - verb=" + verb);
@@ -214,21 +213,19 @@ namespace netco
 
         private void HandleMsgGetBackups(IchReqHandlerArgs args)
         {
-            string _backupfoldersetting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
+            string backup_folder_setting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
             String[] files;
             String json = "";
-            int count = 0;
 
             try
             {
-                files = Directory.GetFiles(_backupfoldersetting, "*.zip", SearchOption.TopDirectoryOnly);
+                files = Directory.GetFiles(backup_folder_setting, "*.zip", SearchOption.TopDirectoryOnly);
                 foreach (string file in files)
                 {
                     json +=  String.Format("{{\"filename\":\"{0}\",\"created\":\"{1}\"}}{2}", 
                         Path.GetFileName(file),
                         File.GetCreationTime(file).ToString(),
                         ",");
-                    count++;
                 }
                 json = json.TrimEnd(new char[] { ',' });
                 json = "[" + json + "]";
@@ -239,7 +236,7 @@ namespace netco
                 json = _ichIf.MakeJsonStatus(false, "request processed at " + _processName, ex.Message);
             }
 
-            args.responseString = json; ;
+            args.responseString = json;
             _ichIf.SendResponseJsonOk(ref args.ichReq, args.responseString);
         }
 
@@ -261,11 +258,9 @@ namespace netco
             string command = Path.Combine(exepath, _settings.GetSetting("restore_cmd_file", ""));
             string options = "";
 
-            ControllerMsgContent controllerMsg = new ControllerMsgContent();
             PelviLioMsgFrame nconF = new PelviLioMsgFrame();
             nconF.FromJsonMessage(args.body);
-            controllerMsg = nconF.GetContent();
-            options = RemoveShellMetaChars(controllerMsg.verbattr);
+            options = RemoveShellMetaChars(nconF.GetContent().verbattr);
 
             args.responseString = _ichIf.MakeJsonStatus(true, "Backup restore success.");
 
@@ -290,8 +285,6 @@ namespace netco
             string options = "";            
             nconF.FromJsonMessage(args.body);
             options = RemoveShellMetaChars(nconF.GetContent().verbattr);
-                        
-            var ccwd = AppDomain.CurrentDomain.BaseDirectory;
 
             ExecuteExt exec = new ExecuteExt();
             var output = exec.ExecuteCommandWithOutput(command, options, cwd);
@@ -300,7 +293,7 @@ namespace netco
             args.responseString = _ichIf.MakeJsonStatus(true, output);
 
             Trace.Info("HandleMsgCheckUpdate::update_check_cmd_file: " + command);
-            Trace.Info("HandleMsgCheckUpdate::BaseDirectory: " + ccwd);
+            Trace.Info("HandleMsgCheckUpdate::BaseDirectory: " + AppDomain.CurrentDomain.BaseDirectory);
             Trace.Info("HandleMsgCheckUpdate::cwd: " + cwd);
 
             _ichIf.SendResponseJsonOk(ref args.ichReq, output);             
@@ -315,8 +308,6 @@ namespace netco
             string options = "";
             nconF.FromJsonMessage(args.body);
             options = RemoveShellMetaChars(nconF.GetContent().verbattr);
-                        
-            var ccwd = AppDomain.CurrentDomain.BaseDirectory;
 
             ExecuteExt exec = new ExecuteExt();
             var output = exec.ExecuteCommandWithOutput(command, options, cwd);
@@ -325,7 +316,7 @@ namespace netco
             args.responseString = _ichIf.MakeJsonStatus(true, output);
 
             Trace.Info("HandleMsgValidateUpdate::update_validate_cmd_file: " + command);
-            Trace.Info("HandleMsgValidateUpdate::BaseDirectory: " + ccwd);
+            Trace.Info("HandleMsgValidateUpdate::BaseDirectory: " + AppDomain.CurrentDomain.BaseDirectory);
             Trace.Info("HandleMsgValidateUpdate::cwd: " + cwd);
 
             _ichIf.SendResponseJsonOk(ref args.ichReq, output);
@@ -341,10 +332,8 @@ namespace netco
             nconF.FromJsonMessage(args.body);
             options = RemoveShellMetaChars(nconF.GetContent().verbattr);
 
-            var ccwd = AppDomain.CurrentDomain.BaseDirectory;
-
             Trace.Debug("HandleMsgDoUpdate::update_do_cmd_file: " + command);
-            Trace.Debug("HandleMsgDoUpdate::BaseDirectory: " + ccwd);
+            Trace.Debug("HandleMsgDoUpdate::BaseDirectory: " + AppDomain.CurrentDomain.BaseDirectory);
             Trace.Debug("HandleMsgDoUpdate::cwd: " + cwd);
 
             string output = "{ \"status\" : \"ok\", \"error\" : \"\"}";
@@ -372,18 +361,9 @@ namespace netco
             try
             {
                 var wanted_func = args.sfunc;
-                var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
-                var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
-                var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
-
-                string json;
-                json = _ichIf.MakeJsonStatus(true, "Backup created.");
-                json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
                 args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
 
                 #region Take the backup and wait for it
-                const string UPDATE_CLIENT_DIRECTORY = "app-lib\\updater\\client\\";
-                var cwd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UPDATE_CLIENT_DIRECTORY);
                 string command = _settings.GetSetting("backup_cmd_file", "");
                 string exepath = GetEnvPath(_settings.GetSetting("backupbin_path", ""));
                 string backup_folder_setting = GetEnvPath(_settings.GetSetting("backup_folder", ""));
@@ -414,13 +394,6 @@ namespace netco
             try
             {
                 var wanted_func = args.sfunc;
-                var specific_cmd = _settings.GetSetting("sfunc-" + wanted_func + "_cmd", "");
-                var specific_params = _settings.GetSetting("sfunc-" + wanted_func + "_params", "");
-                var specific_workdir = _settings.GetSetting("sfunc-" + wanted_func + "_workdir", "");
-
-                string json;
-                json = _ichIf.MakeJsonStatus(true, "Backup created.");
-                json = _ichIf.MakeJsonStatus(false, "Error while creating backup.");
                 args.responseString = _ichIf.MakeJsonStatus(true, "this is " + wanted_func + " command response from " + _processName + " @ " + DateTime.Now.ToString() + " Uptime:" + DateTime.Now.Subtract(this.DtStarted).TotalHours.ToString("F3") + " h");
                 _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
 
@@ -474,7 +447,7 @@ namespace netco
         protected override void HandleUnmappedMsgCgi(IchReqHandlerArgs args)
         {            
             args.sfunc = args.ichReq.GetSpecialFunc().ToLower();
-            string backupPath;
+            string dfile;
 
             Trace.Debug("NetcoSrvc.HandleUnmappedMsgCgi pageFile=" + args.pageName + " SFUNC='" + args.sfunc + "' :: urlParams=" + args.optUrlParams);
             if (args.sfunc != "msg" && args.sfunc.Length > 0)
@@ -496,23 +469,23 @@ namespace netco
                 return;
             }
 
-            backupPath = args.ichReq.GetIchDownloadFile();
-            if(backupPath.Length>0)
+            dfile = args.ichReq.GetIchDownloadFile();
+            if(dfile.Length>0)
             {
                 // OK, we were in fact asked to provide file. 
-                Trace.Debug("Transp. file download (HTTP GET FILE) from this node. dfile=" + backupPath);
+                Trace.Debug("Transp. file download (HTTP GET FILE) from this node. dfile=" + dfile);
                 Trace.Debug("Reading from: " + Environment.CurrentDirectory + "\\ich\\");
-                Trace.Debug("Content-Type: " + _ichIf.GetContentType(backupPath));
+                Trace.Debug("Content-Type: " + _ichIf.GetContentType(dfile));
                 string downloadsFolder = Environment.CurrentDirectory + OSExpert.GetPathSeparator() + "downloads";
-                string downloadFile = downloadsFolder + OSExpert.GetPathSeparator() + backupPath;
+                string downloadFile = downloadsFolder + OSExpert.GetPathSeparator() + dfile;
                 if (!IsPathInsideFolder(downloadsFolder, downloadFile))
                 {
-                    Trace.Error("ERROR: download of '" + backupPath + "' outside of downloads folder refused");
+                    Trace.Error("ERROR: download of '" + dfile + "' outside of downloads folder refused");
                     args.responseString = _ichIf.MakeJsonStatus(false, "request processed at " + _processName, "file not found");
                     _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "");
                     return;
                 }
-                _ichIf.SendFileResponse(ref args.ichReq, downloadFile, _ichIf.GetContentType(backupPath).ContentType);
+                _ichIf.SendFileResponse(ref args.ichReq, downloadFile, _ichIf.GetContentType(dfile).ContentType);
                 return;
             }
 
