@@ -174,12 +174,8 @@ namespace Norvinia.Queue
 
         public bool TryDequeue(out T queueItemOut)
         {
-            T queueItem;
-            queueItem = default(T);
-
-            bool result = GetNextItem(ref queueItem);
-            queueItemOut = queueItem;
-            return result;
+            queueItemOut = default(T);
+            return GetNextItem(ref queueItemOut);
 
         }
 
@@ -188,7 +184,6 @@ namespace Norvinia.Queue
         public bool GetNextItem(ref T queueItem)
         {
             bool foundAnEvent = false;
-            foundAnEvent = false;
 
             lock (_itemQueue)
             {
@@ -207,9 +202,7 @@ namespace Norvinia.Queue
         public bool ProcessNextEvent()
         {
             bool foundAnEvent = false;
-            T queueItem;
-            queueItem = default(T);
-            foundAnEvent = false;
+            T queueItem = default(T);
 
             lock (_itemQueue)
             {
