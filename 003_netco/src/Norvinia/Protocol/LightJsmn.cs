@@ -633,9 +633,7 @@ namespace Norvinia.Protocol
         private List<jsmn_find> MakeSearchPath(string inputPath)
         {
             List<jsmn_find> path = new List<jsmn_find>();
-            string s = inputPath;
-            string[] words = s.Split('.');
-            List<jsmn_find> searchPath = new List<jsmn_find>();
+            string[] words = inputPath.Split('.');
             int openBracket = 0;
             int closeBracket = 0;
             jsmn_find f;
@@ -691,9 +689,7 @@ namespace Norvinia.Protocol
             jsmntok_t token;     // <- found token
 
             bool exists = false;
-            List<string> keyNames = new List<string>();
-
-            keyNames = GetValue(path, out token, true, false, out exists);
+            List<string> keyNames = GetValue(path, out token, true, false, out exists);
 
             return keyNames;
         }
@@ -899,14 +895,14 @@ namespace Norvinia.Protocol
 
                     // if we are requesting only a list of key names then
                     // these sets would be what we are seeking to populate
-                    if (((tok).type == jsmntype_t.JSMN_KEY) && (keyDepth >= 0) && (tok.parent == keyDepth))
+                    if ((tok.type == jsmntype_t.JSMN_KEY) && (keyDepth >= 0) && (tok.parent == keyDepth))
                     {
                         strArr.Add(name);
                     }
 
                     if ((tok.parent >= 0) && (tokens[tok.parent].type == jsmntype_t.JSMN_ARRAY))
                     {
-                        if (((tok).type == jsmntype_t.JSMN_OBJECT) && (searchDepth >= 0))
+                        if ((tok.type == jsmntype_t.JSMN_OBJECT) && (searchDepth >= 0))
                         {
                             // Each object directly inside an array advances that depth's element
                             // index from -1, so the first element is [0], and resets the index for
@@ -921,7 +917,7 @@ namespace Norvinia.Protocol
 
                         insertCurrent = true;
                     }
-                    else if ((tok).type == jsmntype_t.JSMN_KEY)
+                    else if (tok.type == jsmntype_t.JSMN_KEY)
                     {
                         if (searchDepth >= 0) currentPath[searchDepth] = name;
                         insertCurrent = true;
