@@ -18,8 +18,7 @@ namespace sportscan
         {
             try
             {
-                String[] ArrayComPortsNames = null;
-                ArrayComPortsNames = SerialPort.GetPortNames();
+                String[] ArrayComPortsNames = SerialPort.GetPortNames();
                 foreach (String s in ArrayComPortsNames)
                 {
                     lst.Add(s);

@@ -130,8 +130,7 @@ namespace netco
 
         public string ToStringJSONOnlyHeaders(string s)
         {
-            string stmp = "";
-            return stmp;
+            return "";
         }
         
         /// <summary>
@@ -249,8 +248,7 @@ namespace netco
         
         public string ToStringJSONOnlyHeaders(string s)
         {
-            string stmp = "";
-            return stmp;
+            return "";
         }
         
         public string ToStringJSON()

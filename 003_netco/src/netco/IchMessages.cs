@@ -152,8 +152,7 @@ namespace netco
 
         public virtual string ToStringJSONOnlyData(string s)
         {
-            string str = "";          
-            return str;
+            return "";
         }
 
         public string ToStringJSON()
@@ -275,8 +274,7 @@ namespace netco
 
         public override string ToStringJSONOnlyData(string s)
         {
-            string str = base.ToStringJSONOnlyData(s);
-            return str;
+            return base.ToStringJSONOnlyData(s);
         }
     }
 
