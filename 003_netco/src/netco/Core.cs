@@ -1,3 +1,5 @@
+using Norvinia.Diagnostics;
+
 namespace netco
 {
     // =============================================   Core
@@ -23,11 +25,11 @@ namespace netco
 
         public override void PrintLogo()
         {
-            Norvinia.Diagnostics.FlexConsole.WriteLine("  ");
-            Norvinia.Diagnostics.FlexConsole.WriteLine("  " + ComponentFullName);
-            // Verbatim string with escaped backslashes; a single unescaped backslash would change
-            // the banner or fail to compile.
-            Norvinia.Diagnostics.FlexConsole.WriteLine("\r\n  _   _ _____ _____ ____ ___    ___ ____ _   _ \r\n | \\ | | ____|_   _/ ___/ _ \\  |_ _/ ___| | | |\r\n |  \\| |  _|   | || |  | | | |  | | |   | |_| |\r\n | |\\  | |___  | || |__| |_| |  | | |___|  _  |\r\n |_| \\_|_____| |_| \\____\\___/  |___\\____|_| |_|\r\n  ");
+            FlexConsole.WriteLine("  ");
+            FlexConsole.WriteLine("  " + ComponentFullName);
+            // A regular string, not a verbatim one, so each backslash is escaped; a single unescaped
+            // backslash would change the banner or fail to compile.
+            FlexConsole.WriteLine("\r\n  _   _ _____ _____ ____ ___    ___ ____ _   _ \r\n | \\ | | ____|_   _/ ___/ _ \\  |_ _/ ___| | | |\r\n |  \\| |  _|   | || |  | | | |  | | |   | |_| |\r\n | |\\  | |___  | || |__| |_| |  | | |___|  _  |\r\n |_| \\_|_____| |_| \\____\\___/  |___\\____|_| |_|\r\n  ");
         }
 
         /// <summary>
@@ -35,11 +37,11 @@ namespace netco
         /// </summary>
         public override void PrintHelpAppSpecific(string progname)
         {
-            Norvinia.Diagnostics.FlexConsole.WriteLine(" ");
-            Norvinia.Diagnostics.FlexConsole.WriteLine("--sec_db_processname <procname>  Set security DS DB process name. Default \"ds_0\"");
-            Norvinia.Diagnostics.FlexConsole.WriteLine("--sec_db_address <url>           Set security DS DB process url address.");
-            Norvinia.Diagnostics.FlexConsole.WriteLine("                                 Default \"http://localhost:8103/\"");
-            Norvinia.Diagnostics.FlexConsole.WriteLine("--customheaderenable true*|false Custom HTTP REQ/RES headers enable/disable");
+            FlexConsole.WriteLine(" ");
+            FlexConsole.WriteLine("--sec_db_processname <procname>  Set security DS DB process name. Default \"ds_0\"");
+            FlexConsole.WriteLine("--sec_db_address <url>           Set security DS DB process url address.");
+            FlexConsole.WriteLine("                                 Default \"http://localhost:8103/\"");
+            FlexConsole.WriteLine("--customheaderenable true*|false Custom HTTP REQ/RES headers enable/disable");
         }
 
         /// <summary>
