@@ -346,7 +346,8 @@ namespace netco
             output = exec.ExecuteCommandWithOutput(command, options, cwd);
         }
 
-        private void HandleMsgTakeBackupSync(IchReqHandlerArgs args)
+        // sets isExecuteInProgress; false, with the refusal answered, while a backup is still running
+        private bool TryStartExecute(IchReqHandlerArgs args)
         {
             lock (executeLock)
             {
@@ -354,10 +355,16 @@ namespace netco
                 {
                     Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
                     _ichIf.SendResponse(ref args.ichReq, _ichIf.MakeJsonStatus(false, "request processed at " + _processName, "previous backup process still running"), IchInterface.RespStatus.OK, "");
-                    return;
+                    return false;
                 }
                 isExecuteInProgress = true;
+                return true;
             }
+        }
+
+        private void HandleMsgTakeBackupSync(IchReqHandlerArgs args)
+        {
+            if (!TryStartExecute(args)) return;
             try
             {
                 var wanted_func = args.sfunc;
@@ -381,16 +388,7 @@ namespace netco
 
         private void HandleMsgTakeBackup(IchReqHandlerArgs args)
         {
-            lock (executeLock)
-            {
-                if (isExecuteInProgress)
-                {
-                    Trace.Warning("HandleMsgTakeBackup: Error: previous backup process still running.");
-                    _ichIf.SendResponse(ref args.ichReq, _ichIf.MakeJsonStatus(false, "request processed at " + _processName, "previous backup process still running"), IchInterface.RespStatus.OK, "");
-                    return;
-                }
-                isExecuteInProgress = true;
-            }
+            if (!TryStartExecute(args)) return;
             try
             {
                 var wanted_func = args.sfunc;
