@@ -46,8 +46,9 @@ namespace Norvinia.Configuration
         {
             string value;
             if (_commandLine.TryGetValue(name, out value)) return value;
-            if (_file != null && _file.HasKey(name)) return _file.GetValue(name);
-            return defaultValue;
+            value = defaultValue;
+            if (_file != null) _file.SmartUpdateStringValue(name, ref value);
+            return value;
         }
     }
 }
